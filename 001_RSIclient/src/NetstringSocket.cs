@@ -129,6 +129,13 @@ namespace RSI_client
                 while (true)
                 {
                     int bytesReceived = socket.Receive(byteBuffer, byteBuffer.Length, SocketFlags.None);
+                    // No byte means the peer closed: closing ours ends the receive loop and
+                    // isConnected then reports the loss.
+                    if (bytesReceived == 0)
+                    {
+                        socket.Close();
+                        return "";
+                    }
 
                     string nextChar = Encoding.ASCII.GetString(byteBuffer, 0, bytesReceived);
 
