@@ -3,8 +3,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Windows;
 using System.ComponentModel;
-using RuntimeClientLibrary.RSIClientFramework;
-using HelperFunctionsNS;
+using RSI_client;
 
 
 namespace DallaVel

@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.Collections.Generic;
 using System.Web.Script.Serialization;
-using HelperFunctionsNS;
 
 using System.Linq;
 using System.Windows;

@@ -48,7 +48,7 @@ namespace DallaVel
         });
     }
 
-    public ObservableCollection<Tool> GetToolsForDeviceIndex(int deviceIndex, String category)
+    public ObservableCollection<Tool> GetToolsForDeviceIndex(int deviceIndex, String category = null)
     {
       // Returns a fresh copy, so later replacement of the tool list does not update collections
       // already handed out.

@@ -1,0 +1,37 @@
+using System;
+using System.Windows.Input;
+
+namespace DallaVel
+{
+    /// <summary>
+    /// Command that runs an action with the command parameter; the optional predicate decides
+    /// whether it can run, and WPF asks it again whenever input may have changed that.
+    /// </summary>
+    class RelayCommand : ICommand
+    {
+        private readonly Action<object> execute;
+        private readonly Predicate<object> canExecute;
+
+        public RelayCommand(Action<object> execute, Predicate<object> canExecute = null)
+        {
+            this.execute = execute;
+            this.canExecute = canExecute;
+        }
+
+        public event EventHandler CanExecuteChanged
+        {
+            add { CommandManager.RequerySuggested += value; }
+            remove { CommandManager.RequerySuggested -= value; }
+        }
+
+        public bool CanExecute(object parameter)
+        {
+            return canExecute == null || canExecute(parameter);
+        }
+
+        public void Execute(object parameter)
+        {
+            execute(parameter);
+        }
+    }
+}
