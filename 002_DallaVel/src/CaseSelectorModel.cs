@@ -135,10 +135,11 @@ namespace DallaVel
 
         public bool licenseForCase(int caseIdx)
         {
-            // Only the upper bound is checked; a negative index still throws in caseIdFromIndex.
-            if (caseIdx >= caseItems.Count)
+            // Both bounds are checked, so -1 (no row chosen) is refused like any other index
+            // outside the list.
+            if (caseIdx < 0 || caseIdx >= caseItems.Count)
             {
-                Logger.Instance().error("Case idx " + caseIdx + "larger than size of caseItems");
+                Logger.Instance().error("Case idx " + caseIdx + " outside of caseItems");
                 return false;
             }
 

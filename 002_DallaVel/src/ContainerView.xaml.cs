@@ -41,8 +41,7 @@ namespace DallaVel
         // here, which cancels the start.
         if (caseSelectWindow.ShowDialog().Value == true)
         {
-          // May be -1 if Select is pressed with no row chosen; that value goes straight to the
-          // licence check.
+          // May be -1 if Select is pressed with no row chosen; the licence check refuses it.
           selectedCaseIndex = caseSelectWindow.getSelectedIndex();
         }
         else 
