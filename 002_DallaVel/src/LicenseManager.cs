@@ -39,11 +39,7 @@ namespace DallaVel
     {
         public string error { get; set; }
         public string error_file { get; set; }
-        /// <summary>
-        /// The field name differs from the "error_offset" that queryLicense looks for in the raw
-        /// output, so that value never lands here.
-        /// </summary>
-        public int error_effset { get; set; }
+        public int error_offset { get; set; }
     }
     public class LicenseResponse
     {

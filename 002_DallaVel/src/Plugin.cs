@@ -273,7 +273,10 @@ namespace DallaVel
 
         private void setupReboaOnTracker(string trackerUdv)
         {
+            // Set first, so the first reading below is judged by this balloon's thresholds.
+            BalloonName = (trackerUdv == LLEAPComConstants.t1InsertDepthName()) ? "CODA" : "REBOA";
 
+            removeInsertionHandler();
             lleapIntegration.SubscribeToUDV<IUserDefinedVariableString>(udvs, trackerUdv, new List<String>(), out REBOAInsertion);
             if (REBOAInsertion != null)
             {
@@ -283,17 +286,25 @@ namespace DallaVel
                 {
                     currentBalloonPressure = float.Parse(REBOAPressure.Value, CultureInfo.InvariantCulture);
                 }
-                // A handler is added on every setup call and is never removed here.
-                REBOAInsertion.StringValueChanged += (object sender, PropertyChangedEventArgs args) =>
-                {
-                    currentBalloonInsertion = float.Parse(REBOAInsertion.Value, CultureInfo.InvariantCulture);
-                    this.UpdateReboaBalloonInflation(currentBalloonPressure, currentBalloonInsertion, vistOcclusion);
-                };
+                // The one handler follows the current tracker; removeInsertionHandler takes it off
+                // again before the tracker changes or is removed.
+                REBOAInsertion.StringValueChanged += onInsertionChanged;
                 this.UpdateReboaBalloonInflation(currentBalloonPressure, currentBalloonInsertion, vistOcclusion);
             }
-            // BalloonName is set after the first UpdateReboaBalloonInflation call in this method,
-            // so that call still uses the previous balloon's thresholds.
-            BalloonName = (trackerUdv == LLEAPComConstants.t1InsertDepthName()) ? "CODA" : "REBOA";
+        }
+
+        private void onInsertionChanged(object sender, PropertyChangedEventArgs args)
+        {
+            currentBalloonInsertion = float.Parse(REBOAInsertion.Value, CultureInfo.InvariantCulture);
+            this.UpdateReboaBalloonInflation(currentBalloonPressure, currentBalloonInsertion, vistOcclusion);
+        }
+
+        private void removeInsertionHandler()
+        {
+            if (REBOAInsertion != null)
+            {
+                REBOAInsertion.StringValueChanged -= onInsertionChanged;
+            }
         }
         /// <summary>
         /// Updating with insertion 0 drives the zone to 0 and unwinds any occlusion before the
@@ -305,6 +316,7 @@ namespace DallaVel
             // REBOATracker must still be non-empty here, otherwise the update returns immediately.
             this.UpdateReboaBalloonInflation(0, 0);
             REBOATracker = "";
+            removeInsertionHandler();
             REBOAInsertion = null;
         }
 

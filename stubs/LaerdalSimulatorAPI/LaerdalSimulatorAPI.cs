@@ -95,7 +95,7 @@ namespace LaerdalSimulatorAPI
             return Current;
         }
 
-        /// <summary>The parameter of that name, made with T's default value when first asked for.</summary>
+        /// <summary>The parameter of that name, made when first asked for.</summary>
         internal P GetOrAdd<P>(string name) where P : new()
         {
             lock (parameters)
@@ -114,7 +114,8 @@ namespace LaerdalSimulatorAPI
 
     public class ParameterValue<T> : IParameterAppValue<T>
     {
-        T value;
+        // A text parameter starts empty, as the host's do; others at T's default.
+        T value = typeof(T) == typeof(string) ? (T)(object)"" : default(T);
         public event PropertyChangedEventHandler ValueChanged;
 
         public T Value

@@ -1,0 +1,212 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Web.Script.Serialization;
+using DallaVel;
+using LaerdalSimulatorAPI;
+using RSI_client;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>The plug-in's parts connected to the trainer's stand-in, as ContainerViewModel joins them.</summary>
+    public class TrainerTests : PluginTestBase
+    {
+        readonly VistRsiServer.Server server = new VistRsiServer.Server(0);
+        readonly RSIClient trainer;
+        readonly VISTCommunication vist = new VISTCommunication();
+        readonly Scenario scenario;
+
+        public TrainerTests()
+        {
+            server.Start();
+            trainer = new RSIClient("localhost", server.Port);
+            udvs.Add(new StringVariable("VISTModuleId", "laerdal"));
+            LLEAPIntegration lleap = new LLEAPIntegration(vist, manikin);
+            scenario = new Scenario(manikin, lleap, vist, new ToolState(vist));
+        }
+
+        public override void Dispose()
+        {
+            server.Stop();
+            base.Dispose();
+        }
+
+        /// <summary>The trainer's value of the property, once it has one (within five seconds).</summary>
+        string TrainerValue(string property)
+        {
+            string value = null;
+            for (int i = 0; i < 50 && value == null; i++)
+            {
+                trainer.GetProperty(property, p => value = p.value);
+                Thread.Sleep(100);
+            }
+            return value;
+        }
+
+        void SetAtTrainer(string property, object value)
+        {
+            RSIClientTests.Await<RSIClient.Property>(cb => trainer.SetProperty(property, value, cb));
+        }
+
+        [Fact]
+        public void TrainerEventsBecomeSessionCommentsAndEvents()
+        {
+            scenario.SetupParameters(udvs);
+            vist.Connect("localhost", server.Port);
+            SetAtTrainer("laerdal.sendEvent", "Log?Balloon in zone 1?correct");
+            WaitForLog("Comment (True): Balloon in zone 1");
+            SetAtTrainer("laerdal.sendEvent", "Log?Wire in the wrong branch?wrong");
+            WaitForLog("Comment (False): Wire in the wrong branch");
+            SetAtTrainer("laerdal.sendEvent", "Bleeding?Arrest?");
+            WaitForLog("Event: Custom.Event.Arrest");
+            Assert.Contains("Event: Custom.Event.Bleeding", SessionLog);
+        }
+
+        [Fact]
+        public void VitalChangedInTheSessionReachesTheTrainer()
+        {
+            scenario.SetupParameters(udvs);
+            vist.Connect("localhost", server.Port);
+            Session.Current.Parameter<int>("Laerdal.Response.Ecg.HeartRate_bpm").Value = 95;
+            Assert.Equal("95", TrainerValue("Laerdal.Response.Ecg.HeartRate_bpm"));
+        }
+
+        [Fact]
+        public void ConnectedOnceVistTickRisesAndEventsCarryTheirCounter()
+        {
+            List<bool> ticks = new List<bool>();
+            vist.VistTickEvent += connected => { lock (ticks) ticks.Add(connected); };
+            vist.Connect("localhost", server.Port);
+            for (int i = 0; i < 50 && !vist.IsConnected || vist.TicksSinceConnected == 0; i++) Thread.Sleep(100);
+            lock (ticks) Assert.True(ticks.Last());
+            vist.SendEventToVist("exitVist");
+            vist.SendEventToVist("exitVist");
+            Thread.Sleep(300);
+            Assert.Equal("exitVist?1", TrainerValue("laerdal.catchEvent"));
+        }
+
+        [Fact]
+        public void ToolsMergeOfflineOnesAndRefuseWhatTheDeviceDoesNotOffer()
+        {
+            ToolState tools = new ToolState(vist);
+            tools.AddOfflineTools("[{\"id\":\"reboa_7F\",\"name\":\"offline\",\"portal\":\"portal_1\"},{\"id\":\"wire\",\"name\":\"offline\",\"portal\":\"portal_0\",\"tracker\":1}]");
+            tools.ReadToolsFromJSON("[{\"id\":\"wire\",\"name\":\"trainer\",\"portal\":\"portal_0\",\"tracker\":1}]");
+            Assert.Equal(new[] { "none", "reboa_7F" }, tools.GetToolsForDeviceIndex(5).Select(t => t.Id));
+            Assert.Equal(new[] { "trainer" }, tools.GetToolsForDeviceIndex(2).Select(t => t.Name));
+            tools.ReadToolsFromJSON("not json");
+            Assert.Equal(2, tools.GetToolsForDeviceIndex(5).Count);
+
+            Assert.False(tools.SelectTool(2, "reboa_7F"));
+            Assert.True(tools.SelectTool(5, "reboa_7F"));
+            Assert.False(tools.SelectTool(0, "wire"));
+            vist.Connect("localhost", server.Port);
+            Assert.True(tools.SelectTool(0, "none"));
+            Thread.Sleep(300);
+            Assert.Equal("removePlacedTool?0", TrainerValue("laerdal.catchEvent"));
+        }
+    }
+
+    public class ScenarioRulesTests : PluginTestBase
+    {
+        readonly Scenario scenario;
+
+        public ScenarioRulesTests()
+        {
+            VISTCommunication vist = new VISTCommunication();
+            scenario = new Scenario(manikin, new LLEAPIntegration(vist, manikin), vist, new ToolState(vist));
+        }
+
+        [Fact]
+        public void ScenarioWithoutModuleIsRefused()
+        {
+            Assert.False(scenario.isEvdarelScenario(udvs));
+            Assert.Throws<SetupParametersException>(() => scenario.SetupParameters(udvs));
+        }
+
+        [Fact]
+        public void ScenarioVersionAndModuleChecks()
+        {
+            Assert.True(scenario.isScenarioVersionOk(udvs));
+            udvs.Add(new StringVariable("t1InsertDepth", "0.0"));
+            Assert.False(scenario.isScenarioVersionOk(udvs));
+            udvs[0] = new DoubleVariable("t1InsertDepth", 0);
+            Assert.True(scenario.isScenarioVersionOk(udvs));
+
+            udvs.Add(new StringVariable("VISTModuleId", "laerdal"));
+            udvs.Add(new StringVariable("VISTExerciseId", "4"));
+            Assert.True(scenario.isEvdarelScenario(udvs));
+            scenario.SetupParameters(udvs);
+            Assert.Equal("laerdal", scenario.getModuleId());
+            Assert.True(scenario.ForceSpecificCase());
+            Assert.Equal("4", scenario.getSpecificCaseId());
+        }
+
+        [Fact]
+        public void LicenceCheckRefusesWithoutTheLauncher()
+        {
+            udvs.Add(new StringVariable("VISTModuleId", "laerdal"));
+            scenario.SetupParameters(udvs);
+            LicenseQueryResult result = LicenseManager.Instance().updateLicenses(scenario);
+            Assert.False(result.Result);
+            Assert.False(LicenseManager.Instance().hasLicenseForRadiationSafety());
+            Assert.False(LicenseManager.Instance().hasLicenseForExercise(1));
+        }
+
+        [Fact]
+        public void LauncherErrorKeepsItsOffset()
+        {
+            ErrorResponse error = new JavaScriptSerializer().Deserialize<ErrorResponse>("{\"error\":\"bad query\",\"error_file\":\"query.json\",\"error_offset\":17}");
+            Assert.Equal(17, error.error_offset);
+        }
+    }
+
+    public class BridgeRulesTests : PluginTestBase
+    {
+        [Fact]
+        public void PropertyChangerWritesBackOnlyOnARealChange()
+        {
+            List<int> written = new List<int>();
+            PropertyChanger<int> changer = new PropertyChanger<int>();
+            changer.writeBack.Add(written.Add);
+            changer.value = 5;
+            changer.value = 5;
+            changer.value = 6;
+            Assert.Equal(new[] { 5, 6 }, written);
+        }
+
+        [Fact]
+        public void TrackerAppHeartbeatToggledStaysConnectedAndStalledIsLostAndCritical()
+        {
+            VISTCommunication vist = new VISTCommunication();
+            TrackerServer trackerServer = new TrackerServer(manikin, new LLEAPIntegration(vist, manikin), vist);
+            List<Tuple<bool, bool>> beats = new List<Tuple<bool, bool>>();
+            trackerServer.HeartbeatEvent += (phase, connected, critical, message) => { lock (beats) beats.Add(Tuple.Create(connected, critical)); };
+            for (int i = 0; i < 8; i++)
+            {
+                trackerServer.HeartBeatUpdated(i % 2 == 0 ? "false" : "true");
+                Thread.Sleep(500);
+            }
+            lock (beats)
+            {
+                Assert.All(beats, b => Assert.Equal(Tuple.Create(true, false), b));
+                beats.Clear();
+            }
+            Thread.Sleep(6500);
+            lock (beats) Assert.Equal(Tuple.Create(false, true), beats.Last());
+        }
+
+        [Fact]
+        public void SessionIdChangeRestartsThePlugin()
+        {
+            int restarts = 0;
+            LLEAPIntegration lleap = new LLEAPIntegration(new VISTCommunication(), manikin);
+            lleap.RestartPluginEvent += () => restarts++;
+            lleap.SetupParameters();
+            Session.Current.Parameter<int>("simulationID").Value = 2;
+            Assert.Equal(1, restarts);
+        }
+    }
+}
