@@ -42,9 +42,15 @@ namespace Tests
             get { lock (Console.Out) return log.ToString(); }
         }
 
+        /// <summary>Waits up to five seconds for the condition, which replies from other threads make true.</summary>
+        internal static void WaitUntil(Func<bool> condition)
+        {
+            for (int i = 0; i < 50 && !condition(); i++) Thread.Sleep(100);
+        }
+
         internal void WaitForLog(string line)
         {
-            for (int i = 0; i < 50 && !SessionLog.Contains(line); i++) Thread.Sleep(100);
+            WaitUntil(() => SessionLog.Contains(line));
             Assert.Contains(line, SessionLog);
         }
 

@@ -18,6 +18,10 @@ namespace Tests
         readonly RSIClient trainer;
         readonly VISTCommunication vist = new VISTCommunication();
         readonly Scenario scenario;
+        readonly ToolState toolState;
+        readonly SeriesState seriesState;
+        readonly SelectAccessViewModel selectAccess;
+        readonly MainViewModel main;
 
         public TrainerTests()
         {
@@ -25,7 +29,11 @@ namespace Tests
             trainer = new RSIClient("localhost", server.Port);
             udvs.Add(new StringVariable("VISTModuleId", "laerdal"));
             LLEAPIntegration lleap = new LLEAPIntegration(vist, manikin);
-            scenario = new Scenario(manikin, lleap, vist, new ToolState(vist));
+            toolState = new ToolState(vist);
+            seriesState = new SeriesState(vist);
+            selectAccess = new SelectAccessViewModel(vist, toolState);
+            scenario = new Scenario(manikin, lleap, vist, toolState);
+            main = new MainViewModel(vist, lleap, toolState, seriesState, selectAccess);
         }
 
         public override void Dispose()
@@ -80,7 +88,7 @@ namespace Tests
             List<bool> ticks = new List<bool>();
             vist.VistTickEvent += connected => { lock (ticks) ticks.Add(connected); };
             vist.Connect("localhost", server.Port);
-            for (int i = 0; i < 50 && !vist.IsConnected || vist.TicksSinceConnected == 0; i++) Thread.Sleep(100);
+            WaitUntil(() => vist.IsConnected && vist.TicksSinceConnected > 0);
             lock (ticks) Assert.True(ticks.Last());
             vist.SendEventToVist("exitVist");
             vist.SendEventToVist("exitVist");
@@ -106,6 +114,53 @@ namespace Tests
             Assert.True(tools.SelectTool(0, "none"));
             Thread.Sleep(300);
             Assert.Equal("removePlacedTool?0", TrainerValue("laerdal.catchEvent"));
+        }
+
+        [Fact]
+        public void PortalActionsReachTheTrainerAndItsStateMarksThePortals()
+        {
+            main.SetupParameters();
+            vist.Connect("localhost", server.Port);
+            Portal wirePortal = main.Portals.First(p => p.DeviceIndex == 2);
+            main.Aspirate.Execute(wirePortal);
+            Assert.True(wirePortal.Aspirating);
+            Assert.Equal("aspirate?device2?0", TrainerValue("laerdal.catchEvent"));
+
+            SetAtTrainer("laerdal.activeSyringeDeviceNameAndInjectionType", "device3?gelatine_slurry");
+            Portal sheathPortal = main.Portals.First(p => p.DeviceIndex == 3);
+            WaitUntil(() => sheathPortal.ActiveSlurry);
+            Assert.False(sheathPortal.ActiveSyringe);
+            Assert.False(wirePortal.ActiveSlurry);
+        }
+
+        [Fact]
+        public void ChosenSerieComesBackAsTheSelectedSerie()
+        {
+            main.SetupParameters();
+            vist.Connect("localhost", server.Port);
+            seriesState.ReadSeriesFromJSON("[{\"snapshotFilename\":\"lao30.png\"},{\"snapshotFilename\":\"rao20.png\"}]");
+            seriesState.ReadSeriesFromJSON("[{\"snapshotFilename\":");
+            Assert.Equal(2, seriesState.AvailableSeries.Count);
+            seriesState.SelectSerie(seriesState.AvailableSeries[1]);
+            WaitUntil(() => main.SelectedSerie.SnapshotFilename == "rao20.png");
+            Assert.Same(seriesState.AvailableSeries[1], main.SelectedSerie);
+        }
+
+        [Fact]
+        public void ReportedAccessIsMarkedAndCanBeChosenOnlyWithoutTools()
+        {
+            main.SetupParameters();
+            vist.Connect("localhost", server.Port);
+            SetAtTrainer("laerdal.AccessState", "left radial");
+            WaitUntil(() => main.PossibleToSelectAccess);
+            Assert.Equal("left radial", main.SelectedAccess);
+            Assert.Equal(new[] { "left radial" }, selectAccess.Accesses.Where(a => a.Selected).Select(a => a.Description));
+            Assert.True(selectAccess.AccessSelected.CanExecute("right femoral"));
+
+            toolState.ReadToolsFromJSON("[{\"id\":\"wire\",\"portal\":\"portal_0\",\"tracker\":1}]");
+            SetAtTrainer("laerdal.VISTdevice2Tool", "wire");
+            WaitUntil(() => main.Portals.First(p => p.DeviceIndex == 2).Tool.Id == "wire");
+            Assert.False(selectAccess.AccessSelected.CanExecute("right femoral"));
         }
     }
 
