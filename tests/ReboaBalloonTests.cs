@@ -21,6 +21,12 @@ namespace Tests
             new ReboaBalloon(manikin, lleap, vist, toolState).SetupParameters(udvs);
         }
 
+        /// <summary>Heart rate, systolic and diastolic in the session.</summary>
+        static int[] Vitals()
+        {
+            return new[] { Vital("Laerdal.Response.Ecg.HeartRate_bpm"), Vital("Laerdal.Response.BloodPressure.Systolic_mmHg"), Vital("Laerdal.Response.BloodPressure.Diastolic_mmHg") };
+        }
+
         string Depth(string tracker, string value)
         {
             ((StringVariable)udvs.Find(v => v.Name == tracker)).Value = value;
@@ -35,7 +41,7 @@ namespace Tests
             pressure.Value = "1.0";
             Assert.Contains("Event: Custom.Event.AortaOccluded", SessionLog);
             Assert.Contains("Adding bp: 15/10, and hr: -10", SessionLog);
-            Assert.Equal(new[] { 70, 135, 90 }, new[] { Vital("Laerdal.Response.Ecg.HeartRate_bpm"), Vital("Laerdal.Response.BloodPressure.Systolic_mmHg"), Vital("Laerdal.Response.BloodPressure.Diastolic_mmHg") });
+            Assert.Equal(new[] { 70, 135, 90 }, Vitals());
 
             pressure.Value = "3.5";
             Assert.Contains("REBOA occlusion went from 90->100%", SessionLog);
@@ -47,7 +53,8 @@ namespace Tests
 
             Assert.True(toolState.SelectTool(5, "none"));
             Assert.Contains("Event: Custom.Event.AortaNotOccluded", SessionLog);
-            Assert.Equal(new[] { 80, 120, 80 }, new[] { Vital("Laerdal.Response.Ecg.HeartRate_bpm"), Vital("Laerdal.Response.BloodPressure.Systolic_mmHg"), Vital("Laerdal.Response.BloodPressure.Diastolic_mmHg") });
+            Assert.Equal(new[] { 80, 120, 80 }, Vitals());
+            // No handler is left on the removed tracker to read its cleared UDV.
             Depth("t5InsertDepth", "100");
         }
 
