@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Web.Script.Serialization;
@@ -99,19 +98,18 @@ namespace Tests
         [Fact]
         public void ToolsMergeOfflineOnesAndRefuseWhatTheDeviceDoesNotOffer()
         {
-            ToolState tools = new ToolState(vist);
-            tools.AddOfflineTools("[{\"id\":\"reboa_7F\",\"name\":\"offline\",\"portal\":\"portal_1\"},{\"id\":\"wire\",\"name\":\"offline\",\"portal\":\"portal_0\",\"tracker\":1}]");
-            tools.ReadToolsFromJSON("[{\"id\":\"wire\",\"name\":\"trainer\",\"portal\":\"portal_0\",\"tracker\":1}]");
-            Assert.Equal(new[] { "none", "reboa_7F" }, tools.GetToolsForDeviceIndex(5).Select(t => t.Id));
-            Assert.Equal(new[] { "trainer" }, tools.GetToolsForDeviceIndex(2).Select(t => t.Name));
-            tools.ReadToolsFromJSON("not json");
-            Assert.Equal(2, tools.GetToolsForDeviceIndex(5).Count);
+            toolState.AddOfflineTools("[{\"id\":\"reboa_7F\",\"name\":\"offline\",\"portal\":\"portal_1\"},{\"id\":\"wire\",\"name\":\"offline\",\"portal\":\"portal_0\",\"tracker\":1}]");
+            toolState.ReadToolsFromJSON("[{\"id\":\"wire\",\"name\":\"trainer\",\"portal\":\"portal_0\",\"tracker\":1}]");
+            Assert.Equal(new[] { "none", "reboa_7F" }, toolState.GetToolsForDeviceIndex(5).Select(t => t.Id));
+            Assert.Equal(new[] { "trainer" }, toolState.GetToolsForDeviceIndex(2).Select(t => t.Name));
+            toolState.ReadToolsFromJSON("not json");
+            Assert.Equal(2, toolState.GetToolsForDeviceIndex(5).Count);
 
-            Assert.False(tools.SelectTool(2, "reboa_7F"));
-            Assert.True(tools.SelectTool(5, "reboa_7F"));
-            Assert.False(tools.SelectTool(0, "wire"));
+            Assert.False(toolState.SelectTool(2, "reboa_7F"));
+            Assert.True(toolState.SelectTool(5, "reboa_7F"));
+            Assert.False(toolState.SelectTool(0, "wire"));
             vist.Connect("localhost", server.Port);
-            Assert.True(tools.SelectTool(0, "none"));
+            Assert.True(toolState.SelectTool(0, "none"));
             Thread.Sleep(300);
             Assert.Equal("removePlacedTool?0", TrainerValue("laerdal.catchEvent"));
         }
