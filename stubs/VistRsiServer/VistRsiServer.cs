@@ -76,8 +76,7 @@ namespace VistRsiServer
             {
                 if (name == null || !values.TryGetValue(name, out string value))
                     throw new KeyNotFoundException("Unknown property: " + name);
-                double number;
-                string type = bool.TryParse(value, out bool b) ? "bool" : IsNumber(value, out number) ? "number" : "string";
+                string type = bool.TryParse(value, out _) ? "bool" : IsNumber(value, out _) ? "number" : "string";
                 return new Dictionary<string, object> { { "property", name }, { "value", value }, { "isMutable", name != "VISTtick" }, { "type", type } };
             }
         }
@@ -103,7 +102,7 @@ namespace VistRsiServer
             Dictionary<string, object> property = Property(name);
             lock (connections)
             {
-                foreach (Connection c in connections.Where(c => c.Observes(name)))
+                foreach (Connection c in connections.Where(c => c.Observes(name)).ToList())
                     c.Notify("onPropertyChanged", property);
             }
         }
@@ -138,10 +137,10 @@ namespace VistRsiServer
                     {
                         return new Dictionary<string, object> {
                             { "properties", values.Keys.Select(Property).ToList() },
-                            { "probes", values.Keys.Where(k => IsNumber(values[k], out double n)).Select(k => new Dictionary<string, object> { { "probe", k }, { "maxSampleRate", MaxSampleRate } }).ToList() } };
+                            { "probes", values.Keys.Where(k => IsNumber(values[k], out _)).Select(k => new Dictionary<string, object> { { "probe", k }, { "maxSampleRate", MaxSampleRate } }).ToList() } };
                     }
                 case "connectProbe":
-                    if (!TryGet(name, out double unused)) throw new KeyNotFoundException("Not a probe: " + name);
+                    if (!TryGet(name, out _)) throw new KeyNotFoundException("Not a probe: " + name);
                     int rate = Math.Max(1, Math.Min(MaxSampleRate, Convert.ToInt32(p["sampleRate"])));
                     c.StartProbe(name, rate, () => { TryGet(name, out double v); return v; });
                     return new Dictionary<string, object> { { "probe", name }, { "actualSampleRate", rate } };
