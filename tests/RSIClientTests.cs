@@ -123,14 +123,27 @@ namespace Tests
             Assert.Equal("left radial", got.value);
         }
 
-        [Fact]
-        public void ServerGoingAwayIsReportedAsLostConnection()
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void ServerGoingAwayIsReportedAsLostConnection(bool asynchronous)
         {
-            RSIClient client = Client();
-            Await<RSIClient.Property>(cb => client.SetProperty("laerdal.selectedWindow", "radiation", cb));
+            RSIClient.Property set = null;
+            RSIClient client = Client(asynchronous: asynchronous);
+            // A synchronous client reads only when polled, so it polls while it waits.
+            void WaitFor(Func<bool> done)
+            {
+                for (int i = 0; i < 50 && !done(); i++)
+                {
+                    Thread.Sleep(100);
+                    if (!asynchronous) client.pollMessages();
+                }
+            }
+            client.SetProperty("laerdal.selectedWindow", "radiation", p => set = p);
+            WaitFor(() => set != null);
             Assert.False(client.lostConnection());
             server.Stop();
-            for (int i = 0; i < 50 && !client.lostConnection(); i++) Thread.Sleep(100);
+            WaitFor(client.lostConnection);
             Assert.True(client.lostConnection());
         }
     }

@@ -55,15 +55,20 @@ namespace RSI_client
         }
 
         /// <summary>
-        /// Reads whole frames while Poll reports data within one microsecond; returns an empty list
-        /// when nothing is waiting.
+        /// Reads whole frames while the socket is open and Poll reports data within one
+        /// microsecond; returns an empty list when nothing is waiting. The empty string that a
+        /// failed or closed read yields is not a message and is left out.
         /// </summary>
         public List<string> readMessages()
         {
             List<string> rval = new List<string>();
-            while (socket.Poll(1, SelectMode.SelectRead))
+            while (socket.Connected && socket.Poll(1, SelectMode.SelectRead))
             {
-                rval.Add(receiveMessage());
+                string message = receiveMessage();
+                if (message != "")
+                {
+                    rval.Add(message);
+                }
             }
             return rval;
         }
