@@ -1,6 +1,10 @@
 // Stand-in for the trainer's RSI property server, which can't be had here. It speaks JSON-RPC 2.0
 // in netstrings on loopback: properties set by clients, their observers, listApi, probes streaming
-// the numeric properties, error replies, and the VISTtick heartbeat rising once a second.
+// the numeric properties, error replies, and the VISTtick heartbeat rising once a second. A value
+// that reads as a bool is kept as True/False. Run as a program it is the trainer as the host sees
+// it: it holds the named mutex EvdarelSimAppMutex, writes each property a client sets to the
+// console as "property = value", and sets each "property=value" line of its standard input as the
+// trainer would, telling observers.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -23,6 +27,8 @@ namespace VistRsiServer
         readonly JavaScriptSerializer serializer = new JavaScriptSerializer();
         Timer tick;
         int vistTick;
+        /// <summary>Where each property a client sets is written; none in the tests.</summary>
+        TextWriter echo;
 
         public Server(int port)
         {
@@ -50,10 +56,18 @@ namespace VistRsiServer
 
         public static void Main(string[] args)
         {
-            Server server = new Server(args.Length > 0 ? int.Parse(args[0]) : 8081);
-            server.Start();
-            Console.WriteLine("RSI stand-in listening on 127.0.0.1:" + server.Port);
-            Thread.Sleep(Timeout.Infinite);
+            using (new Mutex(true, "EvdarelSimAppMutex"))
+            {
+                Server server = new Server(args.Length > 0 ? int.Parse(args[0]) : 8081) { echo = Console.Out };
+                server.Start();
+                Console.WriteLine("RSI stand-in listening on 127.0.0.1:" + server.Port);
+                for (string line; (line = Console.ReadLine()) != null;)
+                {
+                    int equals = line.IndexOf('=');
+                    if (equals > 0) server.Set(line.Substring(0, equals).Trim(), line.Substring(equals + 1).Trim());
+                }
+                Thread.Sleep(Timeout.Infinite);
+            }
         }
 
         void Accept()
@@ -94,6 +108,7 @@ namespace VistRsiServer
         /// <summary>Stores the value and tells every observer, only when it changed.</summary>
         void Set(string name, string value)
         {
+            if (bool.TryParse(value, out bool flag)) value = flag.ToString();
             lock (values)
             {
                 if (values.TryGetValue(name, out string old) && old == value) return;
@@ -125,7 +140,9 @@ namespace VistRsiServer
                     return Property(name);
                 case "setProperty":
                     Set(name, AsText(p["value"]));
-                    return Property(name);
+                    Dictionary<string, object> set = Property(name);
+                    echo?.WriteLine(name + " = " + set["value"]);
+                    return set;
                 case "observeProperty":
                     c.Observe(name, true);
                     return Property(name);
