@@ -150,8 +150,9 @@ namespace Tests
             main.SetupParameters();
             vist.Connect("localhost", server.Port);
             SetAtTrainer("laerdal.AccessState", "left radial");
-            WaitUntil(() => main.PossibleToSelectAccess);
-            Assert.Equal("left radial", main.SelectedAccess);
+            // The access is set after selection is enabled, so the wait is for the access.
+            WaitUntil(() => main.SelectedAccess == "left radial");
+            Assert.True(main.PossibleToSelectAccess);
             Assert.Equal(new[] { "left radial" }, selectAccess.Accesses.Where(a => a.Selected).Select(a => a.Description));
             Assert.True(selectAccess.AccessSelected.CanExecute("right femoral"));
 
