@@ -1,5 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using RSI_client;
 using Xunit;
@@ -100,6 +103,23 @@ namespace Tests
             }
         }
 
+        /// <summary>A server that reads the first request, answers it with these bytes and closes; gives its port.</summary>
+        static int AnsweringOnce(string reply)
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            new Thread(() =>
+            {
+                using (Socket peer = listener.AcceptSocket())
+                {
+                    peer.Receive(new byte[4096]);
+                    peer.Send(Encoding.ASCII.GetBytes(reply));
+                }
+                listener.Stop();
+            }) { IsBackground = true }.Start();
+            return ((IPEndPoint)listener.LocalEndpoint).Port;
+        }
+
         [Fact]
         public void ErrorReplyGoesToErrorCallbackOnly()
         {
@@ -107,6 +127,12 @@ namespace Tests
             RSIClient client = null;
             string error = Await<string>(cb => { client = Client(errorCB: cb); client.GetProperty("no.such.property", p => answered = true); });
             Assert.Contains("no.such.property", error);
+            Assert.False(answered);
+
+            string reply = "{\"jsonrpc\":\"2.0\",\"id\":1,\"error\":{\"code\":-32601,\"message\":\"Method not found\"}}";
+            int port = AnsweringOnce(reply.Length + ":" + reply + ",");
+            error = Await<string>(cb => new RSIClient("localhost", port, errorCB: cb).GetProperty("laerdal.showBeam", p => answered = true));
+            Assert.Contains("Method not found", error);
             Assert.False(answered);
         }
 
@@ -144,6 +170,15 @@ namespace Tests
             Assert.False(client.lostConnection());
             server.Stop();
             WaitFor(client.lostConnection);
+            Assert.True(client.lostConnection());
+        }
+
+        [Fact]
+        public void ServerClosingInsideAMessageIsALostConnection()
+        {
+            RSIClient client = new RSIClient("localhost", AnsweringOnce("40:{\"jsonrpc\":\"2.0\","));
+            client.GetProperty("laerdal.showBeam");
+            PluginTestBase.WaitUntil(client.lostConnection);
             Assert.True(client.lostConnection());
         }
     }

@@ -93,6 +93,7 @@ namespace RSI_client
                     }
                     catch
                     {
+                        tempSocket.Close();
                         continue;
                     }
 
@@ -107,9 +108,10 @@ namespace RSI_client
 
         public void sendMessage(string message)
         {
-            string netstring = (message.Length) + ":" + message + ",";
+            // The length counts the payload's UTF-8 bytes, not its characters.
+            string netstring = Encoding.UTF8.GetByteCount(message) + ":" + message + ",";
 
-            byte[] bytes = Encoding.ASCII.GetBytes(netstring);
+            byte[] bytes = Encoding.UTF8.GetBytes(netstring);
 
             try
             {
@@ -176,6 +178,12 @@ namespace RSI_client
                 {
                     int toRead = (int)Math.Min((long)chunk.Length, total - bytesReceivedMsg);
                     int recvBytes = socket.Receive(chunk, 0, toRead, SocketFlags.None);
+                    // The peer closed in the middle of the payload, as in the length loop above.
+                    if (recvBytes == 0)
+                    {
+                        socket.Close();
+                        return "";
+                    }
                     received.Write(chunk, 0, recvBytes);
                     bytesReceivedMsg += recvBytes;
                 } while (total > bytesReceivedMsg);
@@ -186,7 +194,7 @@ namespace RSI_client
                 }
                 // Decodes only the first len bytes, dropping the comma; GetBuffer can be longer
                 // than the data written, so the count is needed.
-                message = Encoding.ASCII.GetString(received.GetBuffer(), 0, len);
+                message = Encoding.UTF8.GetString(received.GetBuffer(), 0, len);
                 return message;
             }
             catch (Exception e)

@@ -15,11 +15,7 @@ namespace RSI_client
         public class Probe
         {
             public string probe;
-            /// <summary>
-            /// sampleRate, actualSampleRate and maxSampleRate all read and write this one field, so
-            /// setting any of them changes all three.
-            /// </summary>
-            int sr;
+            int sr, asr, msr;
             public Probe(string probe, int samplerate)
             {
                 this.probe = probe;
@@ -27,8 +23,8 @@ namespace RSI_client
             }
             public Probe() { }
             public int sampleRate { get { return sr; } set { sr = value; } }
-            public int actualSampleRate { get { return sr; } set { sr = value; } }
-            public int maxSampleRate { get { return sr; } set { sr = value; } }
+            public int actualSampleRate { get { return asr; } set { asr = value; } }
+            public int maxSampleRate { get { return msr; } set { msr = value; } }
         }
         public class Property
         {
@@ -60,7 +56,10 @@ namespace RSI_client
         {
             public T result;
             public string jsonrpc;
-            public string error;
+            /// <summary>
+            /// A string, or a JSON-RPC 2.0 error object, which errorCB gets as its JSON text.
+            /// </summary>
+            public object error;
             public int id;
             public Result()
             {
@@ -180,7 +179,7 @@ namespace RSI_client
                     // called.
                     if (result.result == null && result.error != null)
                     {
-                        errorCB(result.error);
+                        errorCB(result.error as string ?? serializer.Serialize(result.error));
                     }
                     else if (result.id == 0)
                     {
