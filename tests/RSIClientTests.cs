@@ -103,7 +103,11 @@ namespace Tests
             }
         }
 
-        /// <summary>A server that reads the first request, answers it with these bytes and closes; gives its port.</summary>
+        /// <summary>
+        /// A server that reads the first request, answers it with these bytes and closes half a
+        /// second later, once the client's send has returned (Mono marks a socket connected again
+        /// when a send returns); gives its port.
+        /// </summary>
         static int AnsweringOnce(string reply)
         {
             TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
@@ -114,6 +118,7 @@ namespace Tests
                 {
                     peer.Receive(new byte[4096]);
                     peer.Send(Encoding.ASCII.GetBytes(reply));
+                    Thread.Sleep(500);
                 }
                 listener.Stop();
             }) { IsBackground = true }.Start();
