@@ -96,6 +96,24 @@ namespace Tests
         }
 
         [Fact]
+        public void TrainerDroppedAfterAStallIsConnectedAgain()
+        {
+            vist.Connect("localhost", server.Port);
+            WaitUntil(() => vist.TicksSinceConnected > 0);
+            // The tick reaches 1000, then stalls while a reply holds the client's receive thread.
+            SetAtTrainer("VISTtick", 1000);
+            ManualResetEventSlim stalled = new ManualResetEventSlim();
+            vist.GetProperty("VISTtick", p => stalled.Wait());
+            for (int i = 0; i < 10 && vist.TicksSinceConnected > 0; i++) Thread.Sleep(1000);
+            Assert.False(vist.IsConnected);
+            stalled.Set();
+            // The trainer goes on from its own, lower tick, as one started again.
+            vist.Connect("localhost", server.Port);
+            WaitUntil(() => vist.TicksSinceConnected > 0);
+            Assert.True(vist.TicksSinceConnected > 0);
+        }
+
+        [Fact]
         public void ToolsMergeOfflineOnesAndRefuseWhatTheDeviceDoesNotOffer()
         {
             toolState.AddOfflineTools("[{\"id\":\"reboa_7F\",\"name\":\"offline\",\"portal\":\"portal_1\"},{\"id\":\"wire\",\"name\":\"offline\",\"portal\":\"portal_0\",\"tracker\":1}]");

@@ -69,6 +69,11 @@ namespace DallaVel
          */
         public void SetupParameters()
         {
+            // Create has already shown why the plugin could not be built.
+            if (containerView == null)
+            {
+                return;
+            }
             try
             {
                 // A false result disables the whole plugin view instead of throwing. Only
@@ -113,7 +118,10 @@ namespace DallaVel
 
         public void PrepareToClose()
         {
-            containerViewModel.PrepareToClose();
+            if (containerViewModel != null)
+            {
+                containerViewModel.PrepareToClose();
+            }
         }
     }
 

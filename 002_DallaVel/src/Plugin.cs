@@ -308,13 +308,14 @@ namespace DallaVel
         }
         /// <summary>
         /// Updating with insertion 0 drives the zone to 0 and unwinds any occlusion before the
-        /// tracker is cleared. Offline, the pressure of 0 avoids the -1 early return.
+        /// tracker is cleared. The pressure and occlusion of 0 avoid the -1 early returns, offline
+        /// and connected.
         /// </summary>
         private void removeReboa()
         {
             currentBalloonInsertion = 0.0f;
             // REBOATracker must still be non-empty here, otherwise the update returns immediately.
-            this.UpdateReboaBalloonInflation(0, 0);
+            this.UpdateReboaBalloonInflation(0, 0, 0);
             REBOATracker = "";
             removeInsertionHandler();
             REBOAInsertion = null;

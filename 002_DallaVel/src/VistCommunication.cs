@@ -23,7 +23,7 @@ namespace DallaVel
 		private int oldVISTtick = 0;
         /// <summary>
         /// One-second checks in a row where the heartbeat was accepted. Reset to 0 by any failed
-        /// check.
+        /// check and by Connect.
         /// </summary>
         public int TicksSinceConnected = 0;
         private System.Timers.Timer timerConnectionsVistTick;
@@ -105,7 +105,12 @@ namespace DallaVel
 		public void Connect(string server, int port)
 		{
             // Replaces any existing client. Observers added after this call are only subscribed on
-            // the next Connect.
+            // the next Connect. The heartbeat is judged afresh, as the new trainer's tick may start
+            // from zero.
+            vistTick = 0;
+            oldVISTtick = 0;
+            lostConnection = 0;
+            TicksSinceConnected = 0;
             rsiClient = new RSIClient(
   server,
   port,
@@ -215,6 +220,7 @@ namespace DallaVel
             if (m != null)
             {
                 running = true;
+                m.Close();
             }
 
             return running;
