@@ -4,6 +4,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using RSI_client;
 using Xunit;
 
@@ -48,6 +49,19 @@ namespace Tests
             RSIClient.Property got = Await<RSIClient.Property>(cb => client.GetProperty("laerdal.showBeam", cb));
             Assert.Equal("laerdal.showBeam", got.property);
             Assert.Equal("True", got.value);
+
+            // Gets made from two threads at once each come back to their own callback.
+            Await<RSIClient.Property>(cb => client.SetProperty("laerdal.patientRotation", 90, cb));
+            int answered = 0, wrong = 0;
+            Parallel.For(0, 2, k =>
+            {
+                string property = k == 0 ? "laerdal.showBeam" : "laerdal.patientRotation";
+                for (int i = 0; i < 200; i++)
+                    client.GetProperty(property, p => { Interlocked.Increment(ref answered); if (p.property != property) Interlocked.Increment(ref wrong); });
+            });
+            PluginTestBase.WaitUntil(() => answered == 400);
+            Assert.Equal(400, answered);
+            Assert.Equal(0, wrong);
         }
 
         [Fact]

@@ -146,14 +146,18 @@ namespace RSI_client
 
         void call<T>(string method, T param, Action<object> cb = null)
         {
-            // Ids start at 1 so none collides with 0, which marks notifications; the third request
-            // gets id 3 and its callback sits at cbs[2].
-            Method<T> m = new Method<T>(method, param, cbs.Count() + 1);
-            string serialized = serializer.Serialize(m);
-            // The callback is stored before sending so a reply handled on the receive thread can
-            // find it.
-            cbs.Add(cb);
-            socket.sendMessage(serialized);
+            // One call at a time, so calls from several threads each get their own id.
+            lock (cbs)
+            {
+                // Ids start at 1 so none collides with 0, which marks notifications; the third
+                // request gets id 3 and its callback sits at cbs[2].
+                Method<T> m = new Method<T>(method, param, cbs.Count() + 1);
+                string serialized = serializer.Serialize(m);
+                // The callback is stored before sending so a reply handled on the receive thread
+                // can find it.
+                cbs.Add(cb);
+                socket.sendMessage(serialized);
+            }
         }
 
         public bool lostConnection()
