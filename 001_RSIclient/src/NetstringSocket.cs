@@ -178,11 +178,11 @@ namespace RSI_client
                 {
                     int toRead = (int)Math.Min((long)chunk.Length, total - bytesReceivedMsg);
                     int recvBytes = socket.Receive(chunk, 0, toRead, SocketFlags.None);
-                    // The peer closed in the middle of the payload, as in the length loop above.
+                    // The peer closed in the middle of the payload: the size check below tells it,
+                    // and the next read closes the socket in the length loop.
                     if (recvBytes == 0)
                     {
-                        socket.Close();
-                        return "";
+                        break;
                     }
                     received.Write(chunk, 0, recvBytes);
                     bytesReceivedMsg += recvBytes;
