@@ -95,9 +95,8 @@ namespace DallaVel
             }
             else
             {
-                List<ExerciseInfo> exerciseInfoList = null;
-                exerciseInfoList = vpi.getExercisesForModule(currentModuleId);
-                if (exerciseInfoList == null && exerciseInfoList == null)
+                List<ExerciseInfo> exerciseInfoList = vpi.getExercisesForModule(currentModuleId);
+                if (exerciseInfoList == null)
                 {
                     throw new SetupParametersException("Could not get exercise info from module. (Do you have a prototype installed?)", "Missing exercise info");
                 }

@@ -36,7 +36,7 @@ namespace DallaVel
 
                 // Registered after the view model and view are built, so errors in their
                 // constructors go to the catches below, not MyHandler.
-                AppDomain.CurrentDomain.UnhandledException += new UnhandledExceptionEventHandler(MyHandler);
+                AppDomain.CurrentDomain.UnhandledException += MyHandler;
             }
             catch (ConstructorException e)
             {

@@ -38,11 +38,9 @@ namespace DallaVel
          */
         public static string GetPropertyName<T>(Expression<Func<T>> property)
         {
-            var lambda = (LambdaExpression)property;
-
             // Throws InvalidCastException if the body is not a member access. A field passes this
             // cast and fails the check below.
-            MemberExpression memberExpression = (MemberExpression)lambda.Body;
+            MemberExpression memberExpression = (MemberExpression)property.Body;
 
             PropertyInfo propertyInfo = memberExpression.Member as PropertyInfo;
 

@@ -377,7 +377,7 @@ namespace DallaVel
             udvs = us;
             List<String> udvsCOI = new List<String>();
 
-            toolState.UpdateReboaToolEvent += new ToolState.UpdateReboaTool(OnToolChanged);
+            toolState.UpdateReboaToolEvent += OnToolChanged;
 
             hrParameter = manikin.GetParameterAppValue<int>("Laerdal.Response.Ecg.HeartRate_bpm");
             Hr = hrParameter.Value;
@@ -410,7 +410,7 @@ namespace DallaVel
                 vistOcclusion = Convert.ToInt32(obj.value);
                 if (REBOAInsertion != null)
                 {
-                    this.UpdateReboaBalloonInflation(-1, float.Parse(REBOAInsertion.Value.ToString(), CultureInfo.InvariantCulture), Convert.ToInt32(obj.value));
+                    this.UpdateReboaBalloonInflation(-1, float.Parse(REBOAInsertion.Value, CultureInfo.InvariantCulture), Convert.ToInt32(obj.value));
                 }
             });
 

@@ -62,7 +62,7 @@ namespace DallaVel
       this.vistCommunication = vistCommunication;
       this.timerConnectionsHeartbeat = new System.Timers.Timer();
       timerConnectionsHeartbeat.Interval = 1000; // ms;
-      timerConnectionsHeartbeat.Elapsed += new System.Timers.ElapsedEventHandler(timerConnectionsHeartbeat_Elapsed);
+      timerConnectionsHeartbeat.Elapsed += timerConnectionsHeartbeat_Elapsed;
       this.timerConnectionsHeartbeat.Start();
     }
 

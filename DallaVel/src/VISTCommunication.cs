@@ -115,14 +115,14 @@ namespace DallaVel
   server,
   port,
   null,
-  new Action<RSIClient.Property>(this.OnPropertyChanged),
-  new Action<string>(this.OnError),
+  this.OnPropertyChanged,
+  this.OnError,
   true);
 
             //Add property callbacks for the properties that are registered
             foreach (string property in this.propertyChangedCallbacks.Keys)
             {
-                rsiClient.ObserveProperty(property, new Action<RSIClient.Property>(this.OnPropertyChanged));
+                rsiClient.ObserveProperty(property, this.OnPropertyChanged);
             }
 		}
 

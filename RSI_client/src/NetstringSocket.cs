@@ -24,7 +24,7 @@ namespace RSI_client
             {
                 // A zero-byte peek only signals that data is waiting and consumes nothing, so
                 // readMessages still sees the whole frame.
-                this.socket.BeginReceive(new byte[] {}, 0, 0, SocketFlags.Peek, new AsyncCallback(this.read_callback), null);
+                this.socket.BeginReceive(new byte[] {}, 0, 0, SocketFlags.Peek, this.read_callback, null);
             }
         }
 
@@ -47,7 +47,7 @@ namespace RSI_client
                 callback(readMessages());
                 // A new peek is posted only after the callback returns; any exception closes the
                 // socket and ends the receive loop.
-                this.socket.BeginReceive(new byte[] { }, 0, 0, SocketFlags.Peek, new AsyncCallback(this.read_callback), null);
+                this.socket.BeginReceive(new byte[] { }, 0, 0, SocketFlags.Peek, this.read_callback, null);
             } catch (Exception e)
             {
                 this.socket.Close();
@@ -176,7 +176,7 @@ namespace RSI_client
 
                 do
                 {
-                    int toRead = (int)Math.Min((long)chunk.Length, total - bytesReceivedMsg);
+                    int toRead = (int)Math.Min(chunk.Length, total - bytesReceivedMsg);
                     int recvBytes = socket.Receive(chunk, 0, toRead, SocketFlags.None);
                     // The peer closed in the middle of the payload: the size check below tells it,
                     // and the next read closes the socket in the length loop.

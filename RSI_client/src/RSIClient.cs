@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using NetstringSocket = RSI_client.NetstringSocket;
 using System.Web.Script.Serialization;
 using System.Linq;
 
