@@ -57,8 +57,8 @@ namespace DallaVel
       // click handler.
       try
       { viewModel.StartVist.Execute(selectedCaseIndex); }
-      catch (Exception eee)
-      { MessageBox.Show(eee.Message, "ERROR: could not execute VIST", System.Windows.MessageBoxButton.OK); }
+      catch (Exception ex)
+      { MessageBox.Show(ex.Message, "ERROR: could not execute VIST", System.Windows.MessageBoxButton.OK); }
     }
 
     private void ExitVist_Click(object sender, RoutedEventArgs e)
@@ -73,8 +73,8 @@ namespace DallaVel
 
       try
       { viewModel.ConnectVist.Execute(null); }
-      catch (Exception eee)
-      { MessageBox.Show(eee.Message, "ERROR: could not connect VIST", System.Windows.MessageBoxButton.OK); }
+      catch (Exception ex)
+      { MessageBox.Show(ex.Message, "ERROR: could not connect VIST", System.Windows.MessageBoxButton.OK); }
     }
   }
 }

@@ -136,7 +136,7 @@ namespace DallaVel
 
             // Setup scenatio handler
             scenario = new Scenario(manikin, lleapIntegration, vistCommunication, toolState);
-            scenario.TheReboBalloon = new ReboaBalloon(manikin, lleapIntegration, vistCommunication, toolState);
+            scenario.TheReboaBalloon = new ReboaBalloon(manikin, lleapIntegration, vistCommunication, toolState);
 
             // Setup views
             selectAccessView = new SelectAccessView();
@@ -473,7 +473,7 @@ namespace DallaVel
         {
             scenario.SetupParameters(udvs);
             trackerServer.SetupParameters(udvs);
-            scenario.TheReboBalloon.SetupParameters(udvs);
+            scenario.TheReboaBalloon.SetupParameters(udvs);
         }
 
         /// <summary>
@@ -573,7 +573,7 @@ namespace DallaVel
             lleapIntegration.SetupParameters();
             scenario.SetupParameters(udvs);
             trackerServer.SetupParameters(udvs);
-            scenario.TheReboBalloon.SetupParameters(udvs);
+            scenario.TheReboaBalloon.SetupParameters(udvs);
             radiationSafetyViewModel.SetUpParameters();
             advancedControlsViewModel.SetupParameters(udvs);
 

@@ -74,8 +74,8 @@ namespace DallaVel
             FileInfo[] files = dir.GetFiles();
             // Keeps the ten most recently written files and deletes the rest. The new file for
             // this run is created later, so eleven can exist afterwards.
-            IEnumerable<FileInfo> newFiles = (from x in files orderby x.LastWriteTime descending select x).Skip(10);
-            foreach (FileInfo file in newFiles)
+            IEnumerable<FileInfo> oldFiles = (from x in files orderby x.LastWriteTime descending select x).Skip(10);
+            foreach (FileInfo file in oldFiles)
             {
                 file.Delete();
             }

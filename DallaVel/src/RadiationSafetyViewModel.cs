@@ -392,12 +392,12 @@ namespace DallaVel
             vistCommunication.AddPropertyChangedObserver("laerdal.operatorRadiationDose", prop => {
                 // The value must hold exactly three semicolon-separated parts, in the order eye,
                 // thyroid, gonad; anything else is ignored.
-                var thyroid_seperator = prop.value.Split(';');
-                if (thyroid_seperator.Length != 3) return;
+                var doses = prop.value.Split(';');
+                if (doses.Length != 3) return;
 
-                OperatorEyeDose = thyroid_seperator[0];
-                OperatorThyroidDose = thyroid_seperator[1];
-                OperatorGonadDose = thyroid_seperator[2];
+                OperatorEyeDose = doses[0];
+                OperatorThyroidDose = doses[1];
+                OperatorGonadDose = doses[2];
 
                 NotifyPropertyChanged(() => OperatorEyeDose);
                 NotifyPropertyChanged(() => OperatorThyroidDose);

@@ -375,7 +375,7 @@ namespace DallaVel
         public void SetupParameters(List<IUserDefinedVariable> us)
         {
             udvs = us;
-            List<String> udvsCOI = new List<String>();
+            List<String> missingUDVs = new List<String>();
 
             toolState.UpdateReboaToolEvent += OnToolChanged;
 
@@ -421,7 +421,7 @@ namespace DallaVel
                  vistOcclusion = Convert.ToInt32(obj.value);
              });
 
-            lleapIntegration.SubscribeToUDV<IUserDefinedVariableString>(udvs, "balloonPressureLeftFemoral", udvsCOI, out REBOAPressure);
+            lleapIntegration.SubscribeToUDV<IUserDefinedVariableString>(udvs, "balloonPressureLeftFemoral", missingUDVs, out REBOAPressure);
             if (REBOAPressure == null)
             {
                 Logger.Instance().error("ReboaPressure UDV not existing");

@@ -25,7 +25,7 @@ namespace DallaVel
         private IUserDefinedVariableString EvdarelStatePerforation = null;
         private IUserDefinedVariableString EvdarelStateNoReflow = null;
         private IUserDefinedVariableString VISTofflineTools = null;
-        public ReboaBalloon TheReboBalloon;
+        public ReboaBalloon TheReboaBalloon;
 
 
         public Scenario(IManikin manikin, LLEAPIntegration lleapIntegration, VISTCommunication vistCommunication, ToolState toolState)
@@ -123,16 +123,16 @@ namespace DallaVel
             lleapIntegration.AddSimpleParameterValue<int>("Laerdal.Response.BloodPressure.Diastolic_mmHg", "Laerdal.Response.BloodPressure.Diastolic_mmHg", x => int.Parse(x), true);
             lleapIntegration.AddSimpleParameterValue<string>("EventCountUpdated", "laerdal.EventCountUpdated", x => x, true);
 
-            List<String> udvsCOI = new List<String>();
+            List<String> missingUDVs = new List<String>();
 
-            lleapIntegration.SubscribeAndBindUDV<IUserDefinedVariableBool>(udvs, "EvdarelStateVF", "", "laerdal.", udvsCOI, out EvdarelStateVF, true, false);
-            lleapIntegration.SubscribeAndBindUDV<IUserDefinedVariableBool>(udvs, "EvdarelStateSpasmLM", "", "laerdal.", udvsCOI, out EvdarelStateSpasmLM, true, false);
-            lleapIntegration.SubscribeAndBindUDV<IUserDefinedVariableInteger>(udvs, "EvdarelStateAddSpasm", "", "laerdal.", udvsCOI, out EvdarelStateAddSpasm, true, false);
-            lleapIntegration.SubscribeAndBindUDV<IUserDefinedVariableBool>(udvs, "EvdarelStateTreatSpasms", "", "laerdal.", udvsCOI, out EvdarelStateTreatSpasms, true, false);
-            lleapIntegration.SubscribeAndBindUDV<IUserDefinedVariableString>(udvs, "EvdarelStateThrombosis", "", "laerdal.", udvsCOI, out EvdarelStateThrombosis, true, false);
-            lleapIntegration.SubscribeAndBindUDV<IUserDefinedVariableString>(udvs, "EvdarelStateDissection", "", "laerdal.", udvsCOI, out EvdarelStateDissection, true, false);
-            lleapIntegration.SubscribeAndBindUDV<IUserDefinedVariableString>(udvs, "EvdarelStatePerforation", "", "laerdal.", udvsCOI, out EvdarelStatePerforation, true, false);
-            lleapIntegration.SubscribeAndBindUDV<IUserDefinedVariableString>(udvs, "EvdarelStateNoReflow", "", "laerdal.", udvsCOI, out EvdarelStateNoReflow, true, false);
+            lleapIntegration.SubscribeAndBindUDV<IUserDefinedVariableBool>(udvs, "EvdarelStateVF", "", "laerdal.", missingUDVs, out EvdarelStateVF, true, false);
+            lleapIntegration.SubscribeAndBindUDV<IUserDefinedVariableBool>(udvs, "EvdarelStateSpasmLM", "", "laerdal.", missingUDVs, out EvdarelStateSpasmLM, true, false);
+            lleapIntegration.SubscribeAndBindUDV<IUserDefinedVariableInteger>(udvs, "EvdarelStateAddSpasm", "", "laerdal.", missingUDVs, out EvdarelStateAddSpasm, true, false);
+            lleapIntegration.SubscribeAndBindUDV<IUserDefinedVariableBool>(udvs, "EvdarelStateTreatSpasms", "", "laerdal.", missingUDVs, out EvdarelStateTreatSpasms, true, false);
+            lleapIntegration.SubscribeAndBindUDV<IUserDefinedVariableString>(udvs, "EvdarelStateThrombosis", "", "laerdal.", missingUDVs, out EvdarelStateThrombosis, true, false);
+            lleapIntegration.SubscribeAndBindUDV<IUserDefinedVariableString>(udvs, "EvdarelStateDissection", "", "laerdal.", missingUDVs, out EvdarelStateDissection, true, false);
+            lleapIntegration.SubscribeAndBindUDV<IUserDefinedVariableString>(udvs, "EvdarelStatePerforation", "", "laerdal.", missingUDVs, out EvdarelStatePerforation, true, false);
+            lleapIntegration.SubscribeAndBindUDV<IUserDefinedVariableString>(udvs, "EvdarelStateNoReflow", "", "laerdal.", missingUDVs, out EvdarelStateNoReflow, true, false);
 
             IUserDefinedVariable VISTofflineToolsUdv = udvs.Find(v => v.Name == "VISTofflineTools");
             if (VISTofflineToolsUdv != null)
