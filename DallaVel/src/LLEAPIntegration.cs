@@ -50,7 +50,7 @@ namespace DallaVel
             {
                 RestartPluginEvent();
             };
-            pauseEvent = manikin.GetParameterAppEventBool("Pause Simulation");
+            pauseEvent = manikin.GetParameterAppEventBool(LLEAPComConstants.PauseSimulationAppEventName);
 
             (pauseEvent as IValueChanged).ValueChanged += delegate(object sender, PropertyChangedEventArgs args)
             {

@@ -421,7 +421,7 @@ namespace DallaVel
                  vistOcclusion = Convert.ToInt32(obj.value);
              });
 
-            lleapIntegration.SubscribeToUDV<IUserDefinedVariableString>(udvs, "balloonPressureLeftFemoral", missingUDVs, out REBOAPressure);
+            lleapIntegration.SubscribeToUDV<IUserDefinedVariableString>(udvs, LLEAPComConstants.BallonPressureLFName, missingUDVs, out REBOAPressure);
             if (REBOAPressure == null)
             {
                 Logger.Instance().error("ReboaPressure UDV not existing");

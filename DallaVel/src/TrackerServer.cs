@@ -9,7 +9,7 @@ namespace DallaVel
     /// Device 4 has no tracker; SendTrackingDataToVist with an index outside this set finds no
     /// tracker and throws.
     /// </summary>
-    public static readonly int[] DeviceIndices = new int[] { 1, 2, 3, 5 };
+    public static readonly int[] DeviceIndices = new int[] { LLEAPComConstants.OUTER_TRACKER_ID, LLEAPComConstants.MIDDLE_TRACKER_ID, LLEAPComConstants.INNER_TRACKER_ID, LLEAPComConstants.SINGLE_TRACKER_ID };
     private const int HEARTBEAT_THRESHOLD = 4;
 
     LaerdalSimulatorAPI.IManikin manikin;
@@ -120,11 +120,11 @@ namespace DallaVel
       // Defaults are created first so the subscriptions below can find every variable.
       try
       {
-        lleapIntegration.addUDVIfNotExisting(udvs, "SDKAppStatusStr", "NONE");
-        lleapIntegration.addUDVIfNotExisting(udvs, "SDKAppHeartbeatStr", "false");
-        lleapIntegration.addUDVIfNotExisting(udvs, "trackerServerVersion", "");
-        lleapIntegration.addUDVIfNotExisting(udvs, "balloonPressureLeftFemoral", "0.0");
-        lleapIntegration.addUDVIfNotExisting(udvs, "balloonPressureLeftFemoralIsSetFromUI", "false");
+        lleapIntegration.addUDVIfNotExisting(udvs, LLEAPComConstants.AppStatusUDVName, "NONE");
+        lleapIntegration.addUDVIfNotExisting(udvs, LLEAPComConstants.HeartBeatUDVName, "false");
+        lleapIntegration.addUDVIfNotExisting(udvs, LLEAPComConstants.TrackerServerVersion, "");
+        lleapIntegration.addUDVIfNotExisting(udvs, LLEAPComConstants.BallonPressureLFName, "0.0");
+        lleapIntegration.addUDVIfNotExisting(udvs, LLEAPComConstants.BallonPressureLFFromUIName, "false");
 
 
 
@@ -165,11 +165,11 @@ namespace DallaVel
         SetupTracker(trackers[i], udvs, missingUDVs);
       }
 
-      lleapIntegration.SubscribeAndBindUDV(udvs, "balloonPressureLeftFemoral", "", VISTCommunication.LaerdalRSIPrefix, missingUDVs, out balloonPressureLeftFemoral, true, false);
-      lleapIntegration.SubscribeToUDV<LaerdalSimulatorAPI.IUserDefinedVariableString>(udvs, "balloonPressureLeftFemoralIsSetFromUI", missingUDVs, out balloonPressureLeftFemoralIsSetFromUI);
+      lleapIntegration.SubscribeAndBindUDV(udvs, LLEAPComConstants.BallonPressureLFName, "", VISTCommunication.LaerdalRSIPrefix, missingUDVs, out balloonPressureLeftFemoral, true, false);
+      lleapIntegration.SubscribeToUDV<LaerdalSimulatorAPI.IUserDefinedVariableString>(udvs, LLEAPComConstants.BallonPressureLFFromUIName, missingUDVs, out balloonPressureLeftFemoralIsSetFromUI);
 
-      lleapIntegration.SubscribeToUDV<LaerdalSimulatorAPI.IUserDefinedVariableString>(udvs, "SDKAppHeartbeatStr", missingUDVs, out SDKAppHeartbeat);
-      lleapIntegration.SubscribeToUDV<LaerdalSimulatorAPI.IUserDefinedVariableString>(udvs, "SDKAppStatusStr", missingUDVs, out SDKAppStatus);
+      lleapIntegration.SubscribeToUDV<LaerdalSimulatorAPI.IUserDefinedVariableString>(udvs, LLEAPComConstants.HeartBeatUDVName, missingUDVs, out SDKAppHeartbeat);
+      lleapIntegration.SubscribeToUDV<LaerdalSimulatorAPI.IUserDefinedVariableString>(udvs, LLEAPComConstants.AppStatusUDVName, missingUDVs, out SDKAppStatus);
       if (SDKAppHeartbeat != null)
       {
         SDKAppHeartbeat.StringValueChanged += (sender, args) =>
@@ -197,11 +197,11 @@ namespace DallaVel
     {
       // Depth and roll use one pair of flags and tool-size limits use the reverse pair, so the two
       // groups are bound differently.
-      lleapIntegration.SubscribeAndBindUDV(udvs, "InsertDepth", tracker.udvPrefix, tracker.vistPrefix, missingUDVs, out tracker.insertDepth, true, false);
-      lleapIntegration.SubscribeAndBindUDV(udvs, "Roll", tracker.udvPrefix, tracker.vistPrefix, missingUDVs, out tracker.roll, true, false);
+      lleapIntegration.SubscribeAndBindUDV(udvs, LLEAPComConstants.SMInsertDepthName, tracker.udvPrefix, tracker.vistPrefix, missingUDVs, out tracker.insertDepth, true, false);
+      lleapIntegration.SubscribeAndBindUDV(udvs, LLEAPComConstants.SMRollName, tracker.udvPrefix, tracker.vistPrefix, missingUDVs, out tracker.roll, true, false);
 
-      lleapIntegration.SubscribeAndBindUDV(udvs, "MinToolSize", tracker.udvPrefix, tracker.vistPrefix, missingUDVs, out tracker.minToolSize, false, true);
-      lleapIntegration.SubscribeAndBindUDV(udvs, "MaxToolSize", tracker.udvPrefix, tracker.vistPrefix, missingUDVs, out tracker.maxToolSize, false, true);
+      lleapIntegration.SubscribeAndBindUDV(udvs, LLEAPComConstants.SMMinToolSizeName, tracker.udvPrefix, tracker.vistPrefix, missingUDVs, out tracker.minToolSize, false, true);
+      lleapIntegration.SubscribeAndBindUDV(udvs, LLEAPComConstants.SMMaxToolSizeName, tracker.udvPrefix, tracker.vistPrefix, missingUDVs, out tracker.maxToolSize, false, true);
     }
   }
 }
